@@ -1,0 +1,11 @@
+namespace QuaviLix.WordPressPlugins
+{
+    /// <summary>
+    /// User is implicitly 2.
+    /// </summary>
+    enum ViewType
+    {
+        System = 1,
+        User
+    }
+}
