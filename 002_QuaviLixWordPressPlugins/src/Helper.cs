@@ -13,7 +13,7 @@ using System.Text;
 using QuaviLix.WordPressPlugins.CachingProvider;
 using QuaviLix.WordPressPlugins.Extensions;
 using QuaviLix.WordPressPlugins.Model;
-using QuaviLix.WordPressPlugins.TimeZoneConverter;
+using TimeZoneConverter;
 
 namespace QuaviLix.WordPressPlugins {
 
@@ -31,7 +31,7 @@ namespace QuaviLix.WordPressPlugins {
 		/// <typeparam name="T">Target entity type.</typeparam>
 		/// <param name="json">JSON-encoded string with the serialized entity.</param>
 		/// <returns>Deserialized entity.</returns>
-		internal static T FromJson<T>(string json) {
+		internal static T FromJson<T>(this string json) {
 			var serializer = new DataContractJsonSerializer(typeof(T));
 			// A null json string is read as empty input.
 			using (var mem = new MemoryStream(Encoding.UTF8.GetBytes(json ?? ""))) {
@@ -45,7 +45,7 @@ namespace QuaviLix.WordPressPlugins {
 		/// <typeparam name="T">Type of the object.</typeparam>
 		/// <param name="data">Entity to serialize.</param>
 		/// <returns>JSON-encoded string with serialized entity.</returns>
-		internal static string ToJson<T>(T data) {
+		internal static string ToJson<T>(this T data) {
 			// A null object serializes to null, not to the text "null".
 			if (data == null) {
 				return null;
@@ -431,7 +431,7 @@ namespace QuaviLix.WordPressPlugins {
             return service.RetrieveMultiple(sites).Entities.ToList();
         }
 
-        internal static void FindAnotherDefaultWordPressSite(Guid currentRecordId, IOrganizationService service, bool? needUpdate = true) {
+        internal static void FindAnotherDefaultWordPressSite(Guid currentRecordId, IOrganizationService service, bool? removeDefaultFromOtherRecods = true) {
             var sites = new QueryExpression("quavilix_wordpresssite");
             sites.ColumnSet = new ColumnSet("quavilix_name", "quavilix_siterecordid", "quavilix_siteurl", "quavilix_login",
                 "quavilix_password");
@@ -495,7 +495,7 @@ namespace QuaviLix.WordPressPlugins {
             return timeZoneDefinitions.FirstOrDefault(x => x.GetAttributeValue<string>("standardname").ToLower() == windowsTimeZone.ToLower())?.GetAttributeValue<int>("timezonecode");
         }
 
-        internal static string WindowsTimeZoneToIAna(int? crmTimeZoneCode, IOrganizationService service) {
+        internal static string WindowsTimeZoneToIAna(this int? crmTimeZoneCode, IOrganizationService service) {
             if (crmTimeZoneCode == null) {
                 return null;
             }
@@ -546,7 +546,7 @@ namespace QuaviLix.WordPressPlugins {
                 : new OptionSetValue(optionSetValue.Value.Value);
         }
 
-        internal static string CrmLocaleToWordPress(OptionSetValue currentOptionSet, string field, string entityLogicalName, IOrganizationService service) {
+        internal static string CrmLocaleToWordPress(this OptionSetValue currentOptionSet, string field, string entityLogicalName, IOrganizationService service) {
             if (currentOptionSet == null) {
                 return null;
             }

@@ -27,6 +27,12 @@ namespace QuaviLix.WordPressPlugins
         private const string ApplyLicenseMethod = "ApplyLicense";
         private const string RemoveLicenseMethod = "RemoveLicense";
 
+        /// <summary>
+        /// The quavilix_LicensingApiUrl setting, read like quavilix_WPUpdateUrl, points the calls at another address.
+        /// </summary>
+        private static string GetApiUrl(IOrganizationService crmService) =>
+            Helper.GetCurrentVariable(crmService, "quavilix_LicensingApiUrl") ?? Helper.GetDefaultVariable(crmService, "quavilix_LicensingApiUrl") ?? ApiUrl;
+
         internal static string GetAddonUpdate(IOrganizationService crmService, string requestString)
         {
             GetAddonUpdateRequestModel updateData = new GetAddonUpdateRequestModel();
@@ -88,7 +94,7 @@ namespace QuaviLix.WordPressPlugins
                 if (traceService != null) traceService.Trace("Converting license to json for post");
                 var json = Helper.ToJson(licenseRequestModel);
                 if (traceService != null) traceService.Trace("POSTing GetLicenseStatus with " + json);
-                var postResponse = WebUtilities.Post(ApiUrl + GetLicenseStatusMethod, json, traceService);
+                var postResponse = WebUtilities.Post(GetApiUrl(crmService) + GetLicenseStatusMethod, json, traceService);
                 if (traceService != null) traceService.Trace("POSTed GetLicenseStatus. Response: " + postResponse);
                 var result = Helper.FromJson<LicenseProcessResponse>(postResponse);
 
@@ -253,7 +259,7 @@ namespace QuaviLix.WordPressPlugins
             try
             {
                 var json = Helper.ToJson(applyLicenseRequestModel);
-                var result = WebUtilities.Post(ApiUrl + ApplyLicenseMethod, json, traceService);
+                var result = WebUtilities.Post(GetApiUrl(crmService) + ApplyLicenseMethod, json, traceService);
 
                 if (traceService != null) traceService.Trace($"ApplyLicense, returning {result}");
 
@@ -291,7 +297,7 @@ namespace QuaviLix.WordPressPlugins
             {
                 var json = Helper.ToJson(removeLicenseRequestModel);
 
-                var result = WebUtilities.Post(ApiUrl + RemoveLicenseMethod, json, traceService);
+                var result = WebUtilities.Post(GetApiUrl(crmService) + RemoveLicenseMethod, json, traceService);
 
                 if (traceService != null) traceService.Trace($"RemoveLicense, returning {result}");
 

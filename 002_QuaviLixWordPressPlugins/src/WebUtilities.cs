@@ -37,10 +37,10 @@ namespace QuaviLix.WordPressPlugins
 		{
 			return Send(HttpMethod.Delete, url, login, password);
 		}
-		internal static string Send(HttpMethod method, string url, string login, string password, string body = null, Dictionary<string, string> headers = null, ITracingService traceService = null)
+		internal static string Send(HttpMethod method, string url, string login, string password, string body = null, Dictionary<string, string> headers = null, ITracingService tracingService = null)
 		{
 			// Blocks on the async read; a non-success status has already thrown inside SendImpl.
-			return SendImpl(method, url, login, password, body, headers, traceService).Content.ReadAsStringAsync().Result;
+			return SendImpl(method, url, login, password, body, headers, tracingService).Content.ReadAsStringAsync().Result;
 		}
 		private static HttpResponseMessage SendImpl(HttpMethod method, string url, string login, string password, string body = null, Dictionary<string, string> headers = null, ITracingService traceService = null)
 		{

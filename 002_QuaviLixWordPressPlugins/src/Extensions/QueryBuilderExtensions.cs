@@ -58,27 +58,27 @@ namespace QuaviLix.WordPressPlugins.Extensions
         {
             switch (field)
             {
-                case "alexacrm_username":
+                case "quavilix_username":
                     return "username";
-                case "alexacrm_name":
+                case "quavilix_name":
                     return "name";
-                case "alexacrm_firstname":
+                case "quavilix_firstname":
                     return "first_name";
-                case "alexacrm_lastname":
+                case "quavilix_lastname":
                     return "last_name";
-                case "alexacrm_email":
+                case "quavilix_email":
                     return "email";
-                case "alexacrm_locale":
+                case "quavilix_locale":
                     return "icds_locale";
-                case "alexacrm_binding":
+                case "quavilix_binding":
                     return "icds_binding";
-                case "alexacrm_contact":
+                case "quavilix_contact":
                     return "icds_binding_ref";
-                case "alexacrm_timezone":
+                case "quavilix_timezone":
                     return "icds_timezone";
-                case "alexacrm_loginlocked":
+                case "quavilix_loginlocked":
                     return "icds_disabled";
-                case "alexacrm_lastlogindate":
+                case "quavilix_lastlogindate":
                     return "icds_last_login";
 
                 default:

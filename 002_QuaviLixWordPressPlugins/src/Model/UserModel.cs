@@ -14,7 +14,7 @@ namespace QuaviLix.WordPressPlugins.Model
     public class UserMetadata
     {
         /// <summary>
-        /// The AlexaCRM.WordPressPlugins Integration Source.
+        /// The QuaviLix.WordPressPlugins Integration Source.
         /// </summary>
         [DataMember(Name = "icds_binding", EmitDefaultValue = true)]
         public int? Binding { get; set; }

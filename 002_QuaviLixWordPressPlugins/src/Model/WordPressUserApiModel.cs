@@ -13,95 +13,95 @@ namespace QuaviLix.WordPressPlugins.Model
         /// <summary>
         /// WordPress User Id.
         /// </summary>
-        [DataMember(Name = "alexacrm_wordpressuserid")]
+        [DataMember(Name = "quavilix_wordpressuserid")]
         public Guid Id { get; set; }
 
         /// <summary>
-        /// The AlexaCRM.WordPress Source ( external or some solution name.)
+        /// The QuaviLix.WordPress Source ( external or some solution name.)
         /// </summary>
-        [DataMember(Name = "alexacrm_binding")]
+        [DataMember(Name = "quavilix_binding")]
         public int? Binding { get; set; }
 
         /// <summary>
         /// OData bind reference to a contact, such as contacts(guid). It is left out when null, so
         /// a null value leaves the link unchanged and does not clear it.
         /// </summary>
-        [DataMember(Name = "alexacrm_Contact@odata.bind", EmitDefaultValue = false)]
+        [DataMember(Name = "quavilix_Contact@odata.bind", EmitDefaultValue = false)]
         public string Contact { get; set; }
 
         /// <summary>
         /// User's email address.
         /// </summary>
-        [DataMember(Name = "alexacrm_email")]
+        [DataMember(Name = "quavilix_email")]
         public string Email { get; set; }
 
         /// <summary>
         /// User's first name.
         /// </summary>
-        [DataMember(Name = "alexacrm_firstname")]
+        [DataMember(Name = "quavilix_firstname")]
         public string FirstName { get; set; }
 
         /// <summary>
         /// User's last name.
         /// </summary>
-        [DataMember(Name = "alexacrm_lastname")]
+        [DataMember(Name = "quavilix_lastname")]
         public string LastName { get; set; }
 
         /// <summary>
         /// User's locale. Option value. Default Set is "en_US"
         /// </summary>
-        [DataMember(Name = "alexacrm_locale")]
+        [DataMember(Name = "quavilix_locale")]
         public int? Locale { get; set; }
 
         /// <summary>
         /// User's roles. Comma separated Roles.
         /// Role1, Role2, Role3
         /// </summary>
-        [DataMember(Name = "alexacrm_roles")]
+        [DataMember(Name = "quavilix_roles")]
         public string Roles { get; set; }
 
         /// <summary>
         /// Site Url to which this user belongs.
-        /// Example: AlexaCRM_Site(10ab806e-e399-6861-8f1a-8361e99b1b0d)
+        /// Example: /quavilix_wordpresssites(10ab806e-e399-6861-8f1a-8361e99b1b0d)
         /// </summary>
-        [DataMember(Name = "alexacrm_Site@odata.bind")]
+        [DataMember(Name = "quavilix_Site@odata.bind")]
         public string Site { get; set; }
 
 
         /// <summary>
         /// User's timezone option value.
         /// </summary>
-        [DataMember(Name = "alexacrm_timezone")]
+        [DataMember(Name = "quavilix_timezone")]
         public int? TimeZone { get; set; }
 
         /// <summary>
         /// WordPress User Id.
         /// </summary>
-        [DataMember(Name = "alexacrm_userid")]
+        [DataMember(Name = "quavilix_userid")]
         public string UserId { get; set; }
 
         /// <summary>
         /// User's username.
         /// </summary>
-        [DataMember(Name = "alexacrm_username")]
+        [DataMember(Name = "quavilix_username")]
         public string UserName { get; set; }
 
         /// <summary>
         /// User's display name.
         /// </summary>
-        [DataMember(Name = "alexacrm_name")]
+        [DataMember(Name = "quavilix_name")]
         public string Name { get; set; }
 
         /// <summary>
         /// User's last login date.
         /// </summary>
-        [DataMember(Name = "alexacrm_lastlogindate")]
+        [DataMember(Name = "quavilix_lastlogindate")]
         public string LastLoginDate { get; set; }
 
         /// <summary>
         /// Odata Type.
         /// </summary>
         [DataMember(Name = "@odata.type")]
-        public string OdataType { get; set; } = "Microsoft.Dynamics.CRM.alexacrm_wordpressuser";
+        public string OdataType { get; set; } = "Microsoft.Dynamics.CRM.quavilix_wordpressuser";
     }
 }

@@ -1,6 +1,6 @@
 using System;
 using System.Linq;
-using QuaviLix.WordPressPlugins.TimeZoneConverter;
+using TimeZoneConverter;
 
 namespace QuaviLix.WordPressPlugins.Extensions
 {
