@@ -61,6 +61,7 @@ namespace QuaviLix.WordPressPlugins
 	/// <summary>
 	/// Class for RetrieveUserRequest.
 	/// </summary>
+	[DataContract]
 	public class RetrieveUserRequest
 	{
 		[DataMember(Name = "username")]
@@ -70,6 +71,7 @@ namespace QuaviLix.WordPressPlugins
 	/// <summary>
 	/// Class for RetrieveUserResponse.
 	/// </summary>
+	[DataContract]
 	public class RetrieveUserResponse
 	{
 		[DataMember(Name = "record")]

@@ -98,6 +98,8 @@ namespace QuaviLix.Stubs.Dataverse
 				OrganizationId = OrganizationId,
 				OrganizationName = Solution.UniqueName
 			};
+			if (Solution.MessageInputs.TryGetValue(message, out var inputs))
+				foreach (var input in inputs) context.InputParameters[input] = null;
 			foreach (var parameter in request.Parameters)
 				context.InputParameters[parameter.Key] = parameter.Value is Entity entity ? Clone(entity) : parameter.Value;
 

@@ -42,6 +42,7 @@ namespace QuaviLix.Stubs.Dataverse
 		public Dictionary<string, List<(int Value, string Label, string ExternalValue)>> OptionSets = new Dictionary<string, List<(int, string, string)>>(StringComparer.OrdinalIgnoreCase);
 		public List<(string SchemaName, string DisplayName, string DefaultValue)> Variables = new List<(string, string, string)>();
 		public List<Step> Steps = new List<Step>();
+		public Dictionary<string, List<string>> MessageInputs = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
 
 		public Solution(string path)
 		{
@@ -63,6 +64,9 @@ namespace QuaviLix.Stubs.Dataverse
 
 			foreach (var v in root.Element("EnvironmentVariableDefinitions").Elements("EnvironmentVariableDefinition"))
 				Variables.Add(((string)v.Attribute("SchemaName"), (string)v.Attribute("DisplayName"), (string)v.Attribute("DefaultValue")));
+
+			foreach (var message in root.Element("CustomMessages").Elements("CustomMessage"))
+				MessageInputs[(string)message.Attribute("Name")] = message.Elements("Input").Select(i => (string)i.Attribute("Name")).ToList();
 
 			foreach (var s in root.Element("SdkMessageProcessingSteps").Elements("Step"))
 				Steps.Add(new Step
