@@ -164,16 +164,11 @@ namespace QuaviLix.Stubs.Dataverse
 			response.ResponseName = request.RequestName;
 			foreach (var output in context.OutputParameters)
 			{
-				if (output.Key == "BusinessEntity" && output.Value is Entity entity)
-				{
-					// The data provider's record takes its id from its id attribute where it has none.
-					if (entity.Id == Guid.Empty && entity.GetAttributeValue<Guid?>(PrimaryKey(entity.LogicalName)) is Guid id) entity.Id = id;
-					response.Results["Entity"] = entity;
-				}
-				else if (output.Key == "BusinessEntityCollection")
-					response.Results["EntityCollection"] = output.Value;
-				else
-					response.Results[output.Key] = output.Value;
+				// The data provider's records take their id from their id attribute where they have none.
+				var records = output.Value is Entity one ? new[] { one } : (output.Value as EntityCollection)?.Entities.ToArray() ?? new Entity[0];
+				foreach (var record in records.Where(r => r.Id == Guid.Empty))
+					if (record.GetAttributeValue<Guid?>(PrimaryKey(record.LogicalName)) is Guid id) record.Id = id;
+				response.Results[output.Key == "BusinessEntity" ? "Entity" : output.Key == "BusinessEntityCollection" ? "EntityCollection" : output.Key] = output.Value;
 			}
 			// A data provider that gives no collection leaves the platform's empty one.
 			if (request.RequestName == "RetrieveMultiple" && !response.Results.Contains("EntityCollection"))
