@@ -35,6 +35,7 @@ namespace QuaviLix.Stubs.Dataverse
 		public Dataverse(string solutionXmlPath, Assembly pluginAssembly)
 		{
 			Solution = new Solution(solutionXmlPath);
+			if (pluginAssembly.GetName().Name != Solution.PluginAssembly) throw new ArgumentException($"The solution registers the plug-in assembly {Solution.PluginAssembly}.");
 			plugins = pluginAssembly;
 
 			// Platform data that a new organization holds.
@@ -110,30 +111,26 @@ namespace QuaviLix.Stubs.Dataverse
 			context.PrimaryEntityName = entityName ?? "none";
 			var isVirtual = Solution.Entities.Any(e => e.Name == entityName && e.IsVirtual);
 
-			if (target is Entity record && !isVirtual && (message == "Create" || message == "Update"))
+			if (target is Entity record && (message == "Create" && !isVirtual || message == "Update"))
 			{
-				// A create gets its id before stage 20; an update's target carries its id attribute.
+				// A create gets its id before stage 20, unless its data provider gives it; an update's target carries its id attribute.
 				if (record.Id == Guid.Empty) record.Id = record.GetAttributeValue<Guid?>(PrimaryKey(record.LogicalName)) ?? (message == "Create" ? Guid.NewGuid() : Guid.Empty);
 				record[PrimaryKey(record.LogicalName)] = record.Id;
 			}
-			if (target is Entity virtualRecord && isVirtual && message == "Update" && virtualRecord.Id != Guid.Empty)
-				virtualRecord[PrimaryKey(virtualRecord.LogicalName)] = virtualRecord.Id;
 			context.PrimaryEntityId = (target as Entity)?.Id ?? reference?.Id ?? Guid.Empty;
 
 			var steps = Solution.Steps.Where(s => string.Equals(s.Message, message, StringComparison.OrdinalIgnoreCase)
 				&& (s.Entity == null || string.Equals(s.Entity, entityName, StringComparison.OrdinalIgnoreCase))).ToList();
 			var binding = steps.FirstOrDefault(s => s.BoundEntity != null && reference != null && s.BoundEntity != reference.LogicalName);
 			if (binding != null) throw Fault(-2147220989, $"The Target of {message} must be a {binding.BoundEntity} record.");
-			var stored = reference != null && (message == "Update" || message == "Delete") && Table(reference.LogicalName).TryGetValue(reference.Id, out var found) ? found : null;
+			var stored = reference != null && (message == "Update" || message == "Delete") && Table(reference.LogicalName).TryGetValue(reference.Id, out var found) ? Clone(found) : null;
 
 			RunStage(steps, 10, context, stored, null);
 			RunStage(steps, 20, context, stored, null);
 			if (steps.Any(s => s.Stage == 30))
 				RunStage(steps, 30, context, stored, null);
-			else if (!CoreOperation(message, context))
-			{
-				if (!steps.Any()) throw Fault(-2147220970, $"The request {message} is not known.");
-			}
+			else if (!CoreOperation(message, context) && !steps.Any())
+				throw Fault(-2147220970, $"The request {message} is not known.");
 			var after = reference != null && message == "Update" && Table(reference.LogicalName).TryGetValue(reference.Id, out var updated) ? updated : null;
 			RunStage(steps, 40, context, stored, after);
 

@@ -70,6 +70,10 @@ namespace QuaviLix.WordPressPlugins.Tests
 			Assert.False(users.MoreRecords);
 			// Only the selected columns came from the site.
 			Assert.Null(users.Entities[0].GetAttributeValue<string>("quavilix_firstname"));
+
+			// With no site at all, the data provider leaves the platform's empty collection.
+			host.Service.Delete("quavilix_wordpresssite", site);
+			Assert.Empty(host.Service.RetrieveMultiple(query).Entities);
 		}
 
 		[Fact]
