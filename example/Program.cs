@@ -1,7 +1,6 @@
 // The start: does the host's part and no more. It starts the WordPress site, licensing and Dataverse stand-ins, then
 // runs each request that it reads from standard input through Dataverse, as the plug-ins' host would.
 using System;
-using System.IO;
 using System.Linq;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Query;
@@ -32,8 +31,7 @@ namespace QuaviLix.Example
 			{
 				var dataverse = new Dataverse(Setting("solution", "../solution.xml"), typeof(WordPressRequestsPlugin).Assembly) { TraceOutput = Console.Error };
 				var service = dataverse.CreateService();
-				var definition = service.RetrieveMultiple(new QueryByAttribute("environmentvariabledefinition") { Attributes = { "schemaname" }, Values = { "quavilix_LicensingApiUrl" } }).Entities.Single();
-				service.Create(new Entity("environmentvariablevalue") { ["value"] = licensing.Url + "/", ["environmentvariabledefinitionid"] = definition.ToEntityReference() });
+				dataverse.SetEnvironmentVariable("quavilix_LicensingApiUrl", licensing.Url + "/");
 				Console.Error.WriteLine($"WordPress site stand-in on {site.Url}, licensing stand-in on {licensing.Url}");
 
 				string line;

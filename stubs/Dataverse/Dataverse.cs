@@ -48,6 +48,15 @@ namespace QuaviLix.Stubs.Dataverse
 
 		public IOrganizationService CreateService(Guid? userId = null) => new OrganizationService(this, 1, userId ?? SystemUserId);
 
+		/// <summary>
+		/// Gives an environment variable of the solution its current value, as an administrator does.
+		/// </summary>
+		public void SetEnvironmentVariable(string schemaName, string value)
+		{
+			var definition = Table("environmentvariabledefinition").Values.Single(d => (string)d["schemaname"] == schemaName);
+			CreateService().Create(new Entity("environmentvariablevalue") { ["value"] = value, ["environmentvariabledefinitionid"] = definition.ToEntityReference() });
+		}
+
 		internal IEnumerable<EntityDefinition> Metadata() =>
 			new[] { new EntityDefinition { Name = "contact", DisplayName = "Contact", ObjectTypeCode = 2 }, new EntityDefinition { Name = "systemuser", DisplayName = "User", ObjectTypeCode = 8 } }
 				.Concat(Solution.Entities);

@@ -28,8 +28,6 @@ namespace QuaviLix.WordPressPlugins.Tests
 		Guid Contact(string username, string fullName, bool loginEnabled) =>
 			host.Service.Create(new Entity("contact") { ["fullname"] = fullName, ["quavilix_wordpress_username"] = username, ["quavilix_wordpress_loginenabled"] = loginEnabled });
 
-		static int Code(Action action) => (int)JObject.Parse(Assert.Throws<InvalidPluginExecutionException>(action).Message)["code"];
-
 		[Fact]
 		public void AuthorizeUserSignsInAnActiveContactWithLoginEnabled()
 		{
@@ -38,10 +36,10 @@ namespace QuaviLix.WordPressPlugins.Tests
 			Assert.Equal("Ann Smith", (string)record["Name"]);
 			Assert.Equal(bob, (Guid)JObject.Parse(Authentication.AuthorizeUser(host.Service, "{\"username\":\"bob\"}"))["record"]["Id"]);
 
-			Assert.Equal(763010005, Code(() => Authentication.AuthorizeUser(host.Service, "{\"username\":\" \"}")));
-			Assert.Equal(763010003, Code(() => Authentication.AuthorizeUser(host.Service, "{\"username\":\"nobody\"}")));
-			Assert.Equal(763010006, Code(() => Authentication.AuthorizeUser(host.Service, "{\"username\":\"dora\"}")));
-			Assert.Equal(763010007, Code(() => Authentication.AuthorizeUser(host.Service, "{\"username\":\"carl\"}")));
+			Assert.Equal(763010005, TestHost.Code(() => Authentication.AuthorizeUser(host.Service, "{\"username\":\" \"}")));
+			Assert.Equal(763010003, TestHost.Code(() => Authentication.AuthorizeUser(host.Service, "{\"username\":\"nobody\"}")));
+			Assert.Equal(763010006, TestHost.Code(() => Authentication.AuthorizeUser(host.Service, "{\"username\":\"dora\"}")));
+			Assert.Equal(763010007, TestHost.Code(() => Authentication.AuthorizeUser(host.Service, "{\"username\":\"carl\"}")));
 		}
 
 		[Fact]
@@ -51,8 +49,8 @@ namespace QuaviLix.WordPressPlugins.Tests
 			Assert.Equal(bob, (Guid)record["Id"]);
 			Assert.Equal("Bob Brown", (string)record["Name"]);
 
-			Assert.Equal(763010005, Code(() => Authentication.AuthorizeUserRef(host.Service, "{\"username\":\"ann\"}")));
-			Assert.Equal(763010003, Code(() => Authentication.AuthorizeUserRef(host.Service, $"{{\"reference\":{{\"Id\":\"{Guid.NewGuid()}\",\"LogicalName\":\"contact\"}}}}")));
+			Assert.Equal(763010005, TestHost.Code(() => Authentication.AuthorizeUserRef(host.Service, "{\"username\":\"ann\"}")));
+			Assert.Equal(763010003, TestHost.Code(() => Authentication.AuthorizeUserRef(host.Service, $"{{\"reference\":{{\"Id\":\"{Guid.NewGuid()}\",\"LogicalName\":\"contact\"}}}}")));
 		}
 
 		[Fact]
@@ -67,8 +65,8 @@ namespace QuaviLix.WordPressPlugins.Tests
 			var contact = host.Service.Retrieve("contact", (Guid)created["record"]["Id"], new Microsoft.Xrm.Sdk.Query.ColumnSet(true));
 			Assert.Equal("erin", contact["quavilix_wordpress_username"]);
 
-			Assert.Equal(763010005, Code(() => Authentication.AssociateUser(host.Service, "{\"username\":\"dora\"}")));
-			Assert.Equal(763010005, Code(() => Authentication.AssociateUser(host.Service, "{}")));
+			Assert.Equal(763010005, TestHost.Code(() => Authentication.AssociateUser(host.Service, "{\"username\":\"dora\"}")));
+			Assert.Equal(763010005, TestHost.Code(() => Authentication.AssociateUser(host.Service, "{}")));
 		}
 
 		[Fact]
@@ -77,8 +75,8 @@ namespace QuaviLix.WordPressPlugins.Tests
 			Assert.Equal("Carl Jones", (string)JObject.Parse(Authentication.RetrieveUser(host.Service, "{\"username\":\"carl\"}"))["record"]["Name"]);
 			Assert.Equal(ann, (Guid)JObject.Parse(Authentication.RetrieveUser(host.Service, "{\"username\":\"ann\"}"))["record"]["Id"]);
 
-			Assert.Equal(763010005, Code(() => Authentication.RetrieveUser(host.Service, "{\"username\":\"dora\"}")));
-			Assert.Equal(763010005, Code(() => Authentication.RetrieveUser(host.Service, "{\"username\":\"nobody\"}")));
+			Assert.Equal(763010005, TestHost.Code(() => Authentication.RetrieveUser(host.Service, "{\"username\":\"dora\"}")));
+			Assert.Equal(763010005, TestHost.Code(() => Authentication.RetrieveUser(host.Service, "{\"username\":\"nobody\"}")));
 		}
 	}
 }

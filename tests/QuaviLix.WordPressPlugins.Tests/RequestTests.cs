@@ -84,7 +84,7 @@ namespace QuaviLix.WordPressPlugins.Tests
 			Directory.CreateDirectory(folder);
 			File.WriteAllText(Path.Combine(folder, "manifest.json"), "{\"version\":\"2.1.0\"}");
 			File.WriteAllText(Path.Combine(folder, "forms.manifest.json"), "{\"version\":\"1.4.0\"}");
-			host.SetVariable("quavilix_WPUpdateUrl", new Uri(Path.Combine(folder, "manifest.json")).AbsoluteUri);
+			host.Dataverse.SetEnvironmentVariable("quavilix_WPUpdateUrl", new Uri(Path.Combine(folder, "manifest.json")).AbsoluteUri);
 
 			Assert.Equal("{\"version\":\"2.1.0\"}", Licensing.GetAddonUpdate(host.Service, null));
 			Assert.Equal("{\"version\":\"2.1.0\"}", Licensing.GetAddonUpdate(host.Service, "{\"identifier\":\"integration-cds-premium\"}"));

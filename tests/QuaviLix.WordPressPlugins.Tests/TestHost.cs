@@ -36,13 +36,7 @@ namespace QuaviLix.WordPressPlugins.Tests
 			Service = Dataverse.CreateService();
 			Site = new WordPressSite(Login, Password);
 			Licensing = new LicensingService();
-			SetVariable("quavilix_LicensingApiUrl", Licensing.Url + "/");
-		}
-
-		public void SetVariable(string schemaName, string value)
-		{
-			var definition = Service.RetrieveMultiple(new Microsoft.Xrm.Sdk.Query.QueryByAttribute("environmentvariabledefinition") { Attributes = { "schemaname" }, Values = { schemaName } }).Entities.Single();
-			Service.Create(new Entity("environmentvariablevalue") { ["value"] = value, ["environmentvariabledefinitionid"] = definition.ToEntityReference() });
+			Dataverse.SetEnvironmentVariable("quavilix_LicensingApiUrl", Licensing.Url + "/");
 		}
 
 		/// <summary>
@@ -75,6 +69,11 @@ namespace QuaviLix.WordPressPlugins.Tests
 		/// The fault that Dataverse answers a failed request with.
 		/// </summary>
 		public static FaultException<OrganizationServiceFault> Fails(Action action) => Assert.Throws<FaultException<OrganizationServiceFault>>(action);
+
+		/// <summary>
+		/// The code of the JSON error that code behind the licence check fails with.
+		/// </summary>
+		public static int Code(Action action) => (int)JObject.Parse(Assert.Throws<InvalidPluginExecutionException>(action).Message)["code"];
 
 		public void Dispose()
 		{

@@ -41,8 +41,6 @@ namespace QuaviLix.WordPressPlugins.Tests
 		Guid Form(string name, string entity, int type) =>
 			host.Service.Create(new Entity("systemform") { ["name"] = name, ["objecttypecode"] = entity, ["type"] = new OptionSetValue(type), ["componentstate"] = new OptionSetValue(0), ["formxml"] = "<form/>" });
 
-		static int Code(Action action) => (int)JObject.Parse(Assert.Throws<InvalidPluginExecutionException>(action).Message)["code"];
-
 		[Fact]
 		public void RetrieveViewFindsAViewByIdOrByEntityAndName()
 		{
@@ -58,10 +56,10 @@ namespace QuaviLix.WordPressPlugins.Tests
 			Assert.Equal(1, (int)byName["type"]);
 			Assert.Equal("<grid/>", (string)byName["layoutXml"]);
 
-			Assert.Equal(763010005, Code(() => Views.RetrieveView(host.Service, "{\"logicalName\":\"contact\"}")));
-			Assert.Equal(763010003, Code(() => Views.RetrieveView(host.Service, "{\"logicalName\":\"account\",\"name\":\"Active Contacts\"}")));
-			Assert.Equal(763010003, Code(() => Views.RetrieveView(host.Service, "{\"logicalName\":\"contact\",\"name\":\"Hidden Contacts\"}")));
-			Assert.Equal(763010003, Code(() => Views.RetrieveView(host.Service, $"{{\"id\":\"{Guid.NewGuid()}\"}}")));
+			Assert.Equal(763010005, TestHost.Code(() => Views.RetrieveView(host.Service, "{\"logicalName\":\"contact\"}")));
+			Assert.Equal(763010003, TestHost.Code(() => Views.RetrieveView(host.Service, "{\"logicalName\":\"account\",\"name\":\"Active Contacts\"}")));
+			Assert.Equal(763010003, TestHost.Code(() => Views.RetrieveView(host.Service, "{\"logicalName\":\"contact\",\"name\":\"Hidden Contacts\"}")));
+			Assert.Equal(763010003, TestHost.Code(() => Views.RetrieveView(host.Service, $"{{\"id\":\"{Guid.NewGuid()}\"}}")));
 		}
 
 		[Fact]
@@ -75,7 +73,7 @@ namespace QuaviLix.WordPressPlugins.Tests
 			Assert.Equal(new[] { "contact", "contact", "contact", "quavilix_wordpresssite" }, allViews.Select(v => (string)v["logicalName"]));
 			Assert.Equal("WordPress Site", (string)allViews.Last()["displayName"]);
 
-			Assert.Equal(763010003, Code(() => Views.RetrieveViews(host.Service, "{\"logicalName\":\"account\"}")));
+			Assert.Equal(763010003, TestHost.Code(() => Views.RetrieveViews(host.Service, "{\"logicalName\":\"account\"}")));
 		}
 
 		[Fact]
@@ -90,9 +88,9 @@ namespace QuaviLix.WordPressPlugins.Tests
 			Assert.Equal(7, (int)byName["type"]);
 			Assert.Equal("Contact", (string)byName["displayName"]);
 
-			Assert.Equal(763010005, Code(() => Forms.RetrieveForm(host.Service, "{\"name\":\"Contact\"}")));
-			Assert.Equal(763010003, Code(() => Forms.RetrieveForm(host.Service, "{\"logicalName\":\"contact\",\"name\":\"Dashboard\"}")));
-			Assert.Equal(763010003, Code(() => Forms.RetrieveForm(host.Service, $"{{\"id\":\"{Guid.NewGuid()}\"}}")));
+			Assert.Equal(763010005, TestHost.Code(() => Forms.RetrieveForm(host.Service, "{\"name\":\"Contact\"}")));
+			Assert.Equal(763010003, TestHost.Code(() => Forms.RetrieveForm(host.Service, "{\"logicalName\":\"contact\",\"name\":\"Dashboard\"}")));
+			Assert.Equal(763010003, TestHost.Code(() => Forms.RetrieveForm(host.Service, $"{{\"id\":\"{Guid.NewGuid()}\"}}")));
 		}
 
 		[Fact]
@@ -104,7 +102,7 @@ namespace QuaviLix.WordPressPlugins.Tests
 			var allForms = JObject.Parse(Forms.RetrieveForms(host.Service, "{}"))["forms"];
 			Assert.Equal(new[] { "contact", "contact", "quavilix_wordpresssite" }, allForms.Select(f => (string)f["logicalName"]));
 
-			Assert.Equal(763010003, Code(() => Forms.RetrieveForms(host.Service, "{\"logicalName\":\"account\"}")));
+			Assert.Equal(763010003, TestHost.Code(() => Forms.RetrieveForms(host.Service, "{\"logicalName\":\"account\"}")));
 		}
 	}
 }
