@@ -320,7 +320,8 @@ namespace QuaviLix.WordPressPlugins {
             query.ColumnSet = new ColumnSet("quavilix_name", "quavilix_siterecordid", "quavilix_siteurl", "quavilix_login",
                 "quavilix_password", "quavilix_usepostinretrieverequest");
             query.TopCount = 1;
-            query.Criteria.Conditions.Add(new ConditionExpression("quavilix_siteurl", ConditionOperator.Like, $"%{webSiteUrl.TrimEnd('/')}%"));
+            // The URL must match a site's URL whole, with or without its trailing slash.
+            query.Criteria.Conditions.Add(new ConditionExpression("quavilix_siteurl", ConditionOperator.In, webSiteUrl.TrimEnd('/'), webSiteUrl.TrimEnd('/') + "/"));
             var sites = service.RetrieveMultiple(query).Entities;
             if (sites.Any()) {
                 var siteConfigEntity = sites.FirstOrDefault();
@@ -337,7 +338,7 @@ namespace QuaviLix.WordPressPlugins {
                     return siteConfig;
                 }
             }
-            // Reached when no site URL contains the given text. A null webSiteUrl throws earlier,
+            // Reached when no site URL matches the given one. A null webSiteUrl throws earlier,
             // inside TrimEnd.
             throw new Exception("No connected sites found");
         }
@@ -422,7 +423,7 @@ namespace QuaviLix.WordPressPlugins {
         internal static List<Entity> FindDefaultOrFirstSomeWordPressSite(IOrganizationService service) {
             var sites = new QueryExpression("quavilix_wordpresssite");
             sites.ColumnSet = new ColumnSet("quavilix_name", "quavilix_siterecordid", "quavilix_siteurl", "quavilix_login",
-                "quavilix_password", "quavilix_isdefault");
+                "quavilix_password", "quavilix_isdefault", "quavilix_usepostinretrieverequest");
             sites.TopCount = 2;
             // Default sites sort first, then the newest. With TopCount 2 the result holds the
             // default site (if any) plus one fallback, and GetDefaultSiteConfig relies on that.

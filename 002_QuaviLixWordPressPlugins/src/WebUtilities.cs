@@ -40,7 +40,8 @@ namespace QuaviLix.WordPressPlugins
 		internal static string Send(HttpMethod method, string url, string login, string password, string body = null, Dictionary<string, string> headers = null, ITracingService tracingService = null)
 		{
 			// Blocks on the async read; a non-success status has already thrown inside SendImpl.
-			return SendImpl(method, url, login, password, body, headers, tracingService).Content.ReadAsStringAsync().Result;
+			using var response = SendImpl(method, url, login, password, body, headers, tracingService);
+			return response.Content.ReadAsStringAsync().Result;
 		}
 		private static HttpResponseMessage SendImpl(HttpMethod method, string url, string login, string password, string body = null, Dictionary<string, string> headers = null, ITracingService traceService = null)
 		{

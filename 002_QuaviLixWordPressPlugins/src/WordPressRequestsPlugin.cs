@@ -111,8 +111,8 @@ namespace QuaviLix.WordPressPlugins
 					}
 
 					localContext.TracingService.Trace($"Throwing manual Exception, code {(ExceptionCode)isException}");
-					// This throw is caught by the general handler below and rewrapped as an
-					// unexpected error carrying the original text.
+					// This throw passes the general handler below, so the caller gets the
+					// configured code.
 					throw PluginException(OperationStatus.Failed, (ExceptionCode)isException, $"Manual exception {(ExceptionCode)isException} ({isException})");
 				}
 				catch (FaultException<OrganizationServiceFault> e) when (e.Detail.ErrorCode == -2147088239)
@@ -120,7 +120,7 @@ namespace QuaviLix.WordPressPlugins
 					localContext.TracingService.Trace($"Virtual request {name} not found. Continue to normal processing.");
 					//indicates that virtual request doesn't exist yet
 				}
-				catch (Exception ex)
+				catch (Exception ex) when (!(ex is InvalidPluginExecutionException))
 				{
 					localContext.TracingService.Trace("ExecuteRequest unexpected exception in virtual processing: " + ex.Message);
 					localContext.TracingService.Trace("Stack:\n" + ex.StackTrace);

@@ -29,10 +29,10 @@ namespace QuaviLix.WordPressPlugins
 			_tracingService = tracingService;
 			_service = service;
 
-			// The config is cached under a key derived from SiteId, while the service-only
-			// constructor reads the fixed key "UserVirtualEntitySecureConfig". That constructor
-			// gets a config only if something stored one under that exact key.
+			// The config is cached under a key derived from SiteId, and under the fixed key
+			// "UserVirtualEntitySecureConfig" that the service-only constructor reads.
 			CachingWrapper.Set(config.SiteId.GetPartOfGuid(), config);
+			CachingWrapper.Set("UserVirtualEntitySecureConfig", config);
 
 		}
 		/// <summary>
@@ -112,7 +112,7 @@ namespace QuaviLix.WordPressPlugins
 
 				_tracingService?.Trace("GetUsers;url: " + baseUrl);
 				_tracingService?.Trace("GetUsers;headers: " + Helper.ToJson(headers));
-				var response = WebUtilities.GetWithHeaders(baseUrl, _config.Login, _config.Password, headers, _tracingService);
+				using var response = WebUtilities.GetWithHeaders(baseUrl, _config.Login, _config.Password, headers, _tracingService);
 				var users = Helper.FromJson<List<UserModel>>(response.Content.ReadAsStringAsync().Result);
 				// GetValues throws when a header is absent, and the catch block then logs and
 				// rethrows. The -1 fallbacks below cover only values that are present but not
@@ -147,11 +147,10 @@ namespace QuaviLix.WordPressPlugins
 					_tracingService?.Trace("GetUsers;First(data): " + Helper.ToJson(users.FirstOrDefault()));
 				}
 
-				// MoreRecords is true while the requested page differs from the reported total
-				// page count, and false when the count header is missing or unparsable. With page
-				// 0 (no page parameter sent) it is true whenever totalPages is known, and a page
-				// past the end also yields true.
-				entityCollectionRes.MoreRecords = totalPages != -1 ? page != totalPages : false;
+				// MoreRecords is true while the requested page is before the reported last page,
+				// and false when the count header is missing or unparsable. Page 0 (no page
+				// parameter sent) is the first page.
+				entityCollectionRes.MoreRecords = totalPages != -1 ? Math.Max(page, 1) < totalPages : false;
 				entityCollectionRes.TotalRecordCount = totalRecords;
 				entityCollectionRes.EntityName = "quavilix_wordpressuser";
 
@@ -246,9 +245,8 @@ namespace QuaviLix.WordPressPlugins
 		{
 			try {
 				var target = $"{_config.SiteUrl}/wp-json/wp/v2/users?context=edit&timestamp={new DateTimeOffset(DateTime.UtcNow).ToUnixTimeSeconds()}";
-				// The value is inserted without URL encoding, so characters such as "&" or spaces
-				// change the query.
-				target = $"{target}&search={value}";
+				// The value is URL encoded, so characters such as "&" or spaces stay in the search.
+				target = $"{target}&search={HttpUtility.UrlEncode(value)}";
 
 				_tracingService?.Trace("GetUsersByDefaultFilter.url: " + target);
 				var responseUsers = Helper.FromJson<List<UserModel>>(WebUtilities.Get(target, _config.Login, _config.Password));
@@ -386,7 +384,10 @@ namespace QuaviLix.WordPressPlugins
 
 				var url = $"{_config.SiteUrl}/wp-json/wp/v2/users/{id}?timestamp={new DateTimeOffset(DateTime.UtcNow).ToUnixTimeSeconds()}";
 				_tracingService?.Trace("WP API Endpoint (POST): " + url);
-				_tracingService?.Trace("User update entity: " + Helper.ToJson(userEntity));
+				// The password is left out of the traced entity, as it is from the traced model.
+				var loggableEntity = new Entity(userEntity.LogicalName, userEntity.Id);
+				loggableEntity.Attributes.AddRange(userEntity.Attributes.Where(a => a.Key != "quavilix_password"));
+				_tracingService?.Trace("User update entity: " + Helper.ToJson(loggableEntity));
 
 				var wpUserData = userEntity.ToWordPressUserModel(_service);
 				_tracingService?.Trace("WordPress User model (wpUserData): " + ToLoggableJson(wpUserData));

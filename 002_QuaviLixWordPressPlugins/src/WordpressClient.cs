@@ -44,9 +44,8 @@ namespace QuaviLix.WordPressPlugins
         {
             var request = WebRequest.Create(BaseUrl + "/wp-json/wp/v2/users");
 
-            // Encoding.Default depends on the machine code page, so non-ASCII credentials may
-            // encode differently from WebUtilities, which uses UTF-8.
-            request.Headers["Authorization"] = "Basic " + Convert.ToBase64String(Encoding.Default.GetBytes(User + ":" + Pwd));
+            // UTF-8, as in WebUtilities, so non-ASCII credentials encode the same on every machine.
+            request.Headers["Authorization"] = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(User + ":" + Pwd));
 
             var res = String.Empty;
             using (var sr = new StreamReader(request.GetResponse().GetResponseStream()))

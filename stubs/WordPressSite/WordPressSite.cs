@@ -119,6 +119,11 @@ namespace QuaviLix.Stubs.WordPressSite
 				var ids = query["include"].Split(',').Select(int.Parse).ToList();
 				rows = rows.Where(u => ids.Contains((int)u["id"]));
 			}
+			if (!string.IsNullOrEmpty(query["exclude"]))
+			{
+				var ids = query["exclude"].Split(',').Select(int.Parse).ToList();
+				rows = rows.Where(u => !ids.Contains((int)u["id"]));
+			}
 			var filter = headers["X-Icds-Filter"];
 			if (!string.IsNullOrEmpty(filter))
 				foreach (var condition in JArray.Parse(HttpUtility.UrlDecode(filter)))

@@ -70,6 +70,8 @@ namespace QuaviLix.WordPressPlugins.Tests
 			Assert.Equal("Microsoft.Dynamics.CRM.quavilix_wordpressuser", (string)record["@odata.type"]);
 
 			Assert.Contains("No connected sites found", TestHost.Fails(() => host.Execute("quavilix_ConvertToEntity", ("Data", data), ("Site", "http://unknown.test"))).Message);
+			// A URL that only part of a site's URL matches names no site.
+			Assert.Contains("No connected sites found", TestHost.Fails(() => host.Execute("quavilix_ConvertToEntity", ("Data", data), ("Site", "http://127.0.0.1"))).Message);
 		}
 
 		[Fact]
@@ -106,8 +108,11 @@ namespace QuaviLix.WordPressPlugins.Tests
 		[Fact]
 		public void ANewContactIsLinkedToTheSiteUserWithItsUsername()
 		{
+			host.Service.Update(new Entity("quavilix_wordpresssite", site) { ["quavilix_usepostinretrieverequest"] = true });
 			var contact = host.Service.Create(new Entity("contact") { ["fullname"] = "Bob Brown", ["quavilix_wordpress_username"] = "bob" });
 			Assert.Equal(contact.ToString(), (string)host.Site.User(bob)["meta"]["icds_binding_ref"]["Id"]);
+			// The default site's choice to read a user by POST holds.
+			Assert.Contains(host.Dataverse.Traces, line => line.Contains("usePost: True"));
 			Assert.Null(host.Site.User(ann)["meta"]["icds_binding_ref"]);
 
 			// A username that matches no site user fails the create, and no contact is left.

@@ -71,6 +71,26 @@ namespace QuaviLix.WordPressPlugins.Tests
 			// Only the selected columns came from the site.
 			Assert.Null(users.Entities[0].GetAttributeValue<string>("quavilix_firstname"));
 
+			string[] Names(Action<FilterExpression> criteria)
+			{
+				var filtered = new QueryExpression("quavilix_wordpressuser") { ColumnSet = new ColumnSet("quavilix_username") };
+				criteria(filtered.Criteria);
+				return host.Service.RetrieveMultiple(filtered).Entities.Select(u => (string)u["quavilix_username"]).ToArray();
+			}
+			// A null check on the site falls back to the default site; one on the time zone is sent to the site.
+			Assert.Equal(3, Names(c => c.AddCondition("quavilix_site", ConditionOperator.NotNull)).Length);
+			Assert.Equal(new[] { "ann" }, Names(c => c.AddCondition("quavilix_timezone", ConditionOperator.NotNull)));
+			// An excluded record id leaves its user out.
+			Assert.Equal(new[] { "bob", "carol" }, Names(c => c.AddCondition("quavilix_wordpressuserid", ConditionOperator.NotEqual, site.PseudoGuid(ann))));
+			// The first filter that names a site wins over a later one.
+			var unreachable = host.CreateSite("Unreachable", url: "http://127.0.0.1:1");
+			Assert.Equal(3, Names(c =>
+			{
+				c.AddFilter(LogicalOperator.And).AddCondition("quavilix_site", ConditionOperator.Equal, site);
+				c.AddFilter(LogicalOperator.And).AddCondition("quavilix_site", ConditionOperator.Equal, unreachable);
+			}).Length);
+			host.Service.Delete("quavilix_wordpresssite", unreachable);
+
 			// With no site at all, the data provider leaves the platform's empty collection.
 			host.Service.Delete("quavilix_wordpresssite", site);
 			Assert.Empty(host.Service.RetrieveMultiple(query).Entities);
@@ -126,10 +146,12 @@ namespace QuaviLix.WordPressPlugins.Tests
 		[Fact]
 		public void UpdateChangesTheSiteUserAndKeepsItsContactAndBinding()
 		{
-			host.Service.Update(new Entity("quavilix_wordpressuser", site.PseudoGuid(ann)) { ["quavilix_firstname"] = "Annie" });
+			host.Service.Update(new Entity("quavilix_wordpressuser", site.PseudoGuid(ann)) { ["quavilix_firstname"] = "Annie", ["quavilix_password"] = "N3w-secret" });
 
 			var stored = host.Site.User(ann);
 			Assert.Equal("Annie", (string)stored["first_name"]);
+			Assert.Equal("N3w-secret", (string)stored["password"]);
+			Assert.DoesNotContain(host.Dataverse.Traces, line => line.Contains("N3w-secret"));
 			Assert.Equal(contact.ToString(), (string)stored["meta"]["icds_binding_ref"]["Id"]);
 			Assert.Equal(1, (int)stored["meta"]["icds_binding"]);
 

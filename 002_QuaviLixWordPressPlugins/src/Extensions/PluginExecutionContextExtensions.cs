@@ -58,9 +58,14 @@ namespace QuaviLix.WordPressPlugins.Extensions
                 // Record ids are turned back into site user ids with FromPseudoGuid, so they must
                 // have been built by PseudoGuid.
                 var filterUsers = string.Join(",", usersId.Select(x => x.FromPseudoGuid().ToString()).ToArray());
-                // Id conditions are sent as a single include list, whatever their operator and
-                // however the filters combine them.
+                // Id conditions are sent as a single include list, however the filters combine
+                // them; not-equal and not-in ones as an exclude list.
                 filters.DefaultFilter += $"&include={filterUsers}";
+            }
+            var excludedUsersId = query.GetFilterById(true);
+            if (excludedUsersId.Any())
+            {
+                filters.DefaultFilter += $"&exclude={string.Join(",", excludedUsersId.Select(x => x.FromPseudoGuid().ToString()).ToArray())}";
             }
 
             query.CreateFilterForFields(service, ref filters);
@@ -70,15 +75,15 @@ namespace QuaviLix.WordPressPlugins.Extensions
 
         /// <summary>
         /// Looks only at the top-level conditions and at one level of nested filters. Deeper id
-        /// conditions are not collected here.
+        /// conditions are not collected here. Excluded asks for the not-equal and not-in ones.
         /// </summary>
-        public static System.Collections.Generic.List<System.Guid> GetFilterById(this QueryExpression query)
+        public static System.Collections.Generic.List<System.Guid> GetFilterById(this QueryExpression query, bool excluded = false)
         {
             var guids = new System.Collections.Generic.List<System.Guid>();
 
             foreach (var c in query.Criteria.Conditions)
             {
-                if (c.AttributeName != "quavilix_wordpressuserid")
+                if (c.AttributeName != "quavilix_wordpressuserid" || excluded != (c.Operator == ConditionOperator.NotEqual || c.Operator == ConditionOperator.NotIn))
                 {
                     continue;
                 }
@@ -94,7 +99,7 @@ namespace QuaviLix.WordPressPlugins.Extensions
             {
                 foreach (var c in filter.Conditions)
                 {
-                    if (c.AttributeName != "quavilix_wordpressuserid")
+                    if (c.AttributeName != "quavilix_wordpressuserid" || excluded != (c.Operator == ConditionOperator.NotEqual || c.Operator == ConditionOperator.NotIn))
                     {
                         continue;
                     }
@@ -165,10 +170,11 @@ namespace QuaviLix.WordPressPlugins.Extensions
                     case "quavilix_timezone":
                         var timezoneObj = c.Values?.FirstOrDefault();
                         // Only the first timezone value is used. Where no IANA zone exists, the
-                        // whole condition is dropped.
+                        // whole condition is dropped; no value at all, as with a Null test, is
+                        // sent with a null value.
                         var timezone = Helper.WindowsTimeZoneToIAna((int?)timezoneObj, service);
                         
-                        if (string.IsNullOrEmpty(timezone))
+                        if (string.IsNullOrEmpty(timezone) && timezoneObj != null)
                             continue;
 
                         filters.CustomFilters.Add(new CustomFilterModel

@@ -70,9 +70,9 @@ namespace QuaviLix.VirtualEntityWordpressUsers.Messages
             {
                 if (condition.AttributeName != "quavilix_site") continue;
 
-                // The cast requires the first value to be a Guid; a condition with no values
-                // throws on the cast.
-                siteId = (Guid)condition.Values?.FirstOrDefault();
+                // The first value must be a Guid; a condition with no values, such as a null
+                // check, leaves the site empty.
+                siteId = (Guid?)condition.Values?.FirstOrDefault() ?? Guid.Empty;
 
                 break;
             }
@@ -86,12 +86,13 @@ namespace QuaviLix.VirtualEntityWordpressUsers.Messages
                     {
                         if (condition.AttributeName != "quavilix_site") continue;
 
-                        // The break only leaves this filter, so a match in a later filter
-                        // overwrites an earlier one.
-                        siteId = (Guid)condition.Values?.FirstOrDefault();
+                        siteId = (Guid?)condition.Values?.FirstOrDefault() ?? Guid.Empty;
 
                         break;
                     }
+
+                    // The first filter that names a site wins over later ones.
+                    if (Guid.Empty != siteId) break;
                 }
             }
 

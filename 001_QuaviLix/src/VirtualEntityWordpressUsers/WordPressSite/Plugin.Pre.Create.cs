@@ -70,7 +70,8 @@ namespace QuaviLix.VirtualEntityWordpressUsers.WordPressSite
                             return;
                         }
                         else
-                            entity["quavilix_isdefault"] = true;
+                            // The cached settings are this same object, so they take the flag too.
+                            entity["quavilix_isdefault"] = siteSecure.IsDefaultSite = true;
                     }
                 }
             }

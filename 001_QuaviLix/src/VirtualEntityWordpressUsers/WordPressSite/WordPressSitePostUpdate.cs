@@ -21,12 +21,6 @@ namespace QuaviLix.VirtualEntityWordpressUsers.WordPressSite
             IOrganizationServiceFactory serviceFactory = (IOrganizationServiceFactory)serviceProvider.GetService(typeof(IOrganizationServiceFactory));
             // A null user id runs the calls as the system user, not as the caller.
             IOrganizationService service               = serviceFactory.CreateOrganizationService(null);
-            // The default-flag updates below fire this plugin again; stopping at depth above 1
-            // prevents a loop.
-            if (executionContext.Depth > 1)
-            {
-                return;
-            }
             try
             {
                 var targetEntity = (Entity)executionContext.InputParameters["Target"];
@@ -48,6 +42,13 @@ namespace QuaviLix.VirtualEntityWordpressUsers.WordPressSite
                 // Cache key is the site part of the guid, the same part every pseudo-guid built
                 // from this site's id keeps.
                 CachingWrapper.Set(cachingEntry.SiteId.GetPartOfGuid(), cachingEntry);
+
+                // The default-flag updates below fire this plugin again; the nested run refreshes
+                // the cache only, since stopping at depth above 1 prevents a loop.
+                if (executionContext.Depth > 1)
+                {
+                    return;
+                }
 
                 // Default handling runs only when this update changed the flag itself.
                 if (targetEntity.Contains("quavilix_isdefault")

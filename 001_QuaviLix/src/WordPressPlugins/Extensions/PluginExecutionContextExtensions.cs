@@ -43,7 +43,8 @@ namespace QuaviLix.WordPressPlugins.Extensions
 				SelectFields = query.ColumnSet.Columns.Select(x => x.MappingEntityUserFieldToWpUser()).Where(x => !string.IsNullOrEmpty(x)).ToList(),
 			};
 			// Record ids are pseudo-guids, so they are turned back into numeric user ids for the
-			// site's include parameter, for example "&include=258,259".
+			// site's include parameter, for example "&include=258,259", and for its exclude
+			// parameter where the condition is not-equal or not-in.
 			var userIdGuidFilters = GetFilterById(query);
 
 			if (userIdGuidFilters != null && userIdGuidFilters.Any())
@@ -51,13 +52,18 @@ namespace QuaviLix.WordPressPlugins.Extensions
 				string userIdIntFilters = string.Join(",", userIdGuidFilters.Select(x => x.FromPseudoGuid().ToString()).ToArray());
 				filters.DefaultFilter += "&include=" + userIdIntFilters;
 			}
+			var excludedUserIds = GetFilterById(query, true);
+			if (excludedUserIds.Any())
+			{
+				filters.DefaultFilter += "&exclude=" + string.Join(",", excludedUserIds.Select(x => x.FromPseudoGuid().ToString()).ToArray());
+			}
 
 			CreateFilterForFields(query, service, ref filters);
 
 			return filters;
 		}
 
-		public static List<System.Guid> GetFilterById(this QueryExpression query)
+		public static List<System.Guid> GetFilterById(this QueryExpression query, bool excluded = false)
 		{
 			List<System.Guid> guids = new();
 
@@ -65,7 +71,8 @@ namespace QuaviLix.WordPressPlugins.Extensions
 			{
 				// Only conditions at the top level and one filter level down are read; id
 				// conditions nested deeper are not collected.
-				if (condition.AttributeName == "quavilix_wordpressuserid")
+				if (condition.AttributeName == "quavilix_wordpressuserid"
+					&& excluded == (condition.Operator == ConditionOperator.NotEqual || condition.Operator == ConditionOperator.NotIn))
 				{
 					var valuesList = condition.Values?.ToList().Select(x => new System.Guid(x.ToString())).ToList();
 					if (valuesList != null && valuesList.Any())
@@ -136,8 +143,9 @@ namespace QuaviLix.WordPressPlugins.Extensions
 					var crmTimeZone = (int?)condition.Values?.FirstOrDefault();
 					string timeZone = Helper.WindowsTimeZoneToIAna(crmTimeZone, service);
 
-					// A time zone with no site equivalent drops the whole condition.
-					if (string.IsNullOrEmpty(timeZone)) continue;
+					// A time zone with no site equivalent drops the whole condition; a condition
+					// without a value, such as a null check, is sent with a null value.
+					if (string.IsNullOrEmpty(timeZone) && crmTimeZone.HasValue) continue;
 
 					filters.CustomFilters.Add(new CustomFilterModel { Field = attributeValue, Operator = attributeOperator, Value = condition.Operator == ConditionOperator.NotNull ? null : timeZone });
 				}
