@@ -52,7 +52,7 @@ namespace QuaviLix.WordPressPlugins
 				{
 					// Old links are cleared before the new contact is written, so the user ends up
 					// linked to only this contact, even if it was linked before.
-					ClearFieldForInPreviousContact(wpUser.Id, service);
+					ClearFieldInPreviousContact(wpUser.Id, service);
 					//Use the quavilix_name from the response if we have it (such as in a AssociateUser singleton or a create),
 					//Otherwise use WordPress to get the quavilix_name of the user.
 					string quavilix_name = wpUser.GetAttributeValue<string>("quavilix_name");
@@ -76,7 +76,7 @@ namespace QuaviLix.WordPressPlugins
 				else
 				{
 					//No contact is associated - clear the field from previous possible contact
-					ClearFieldForInPreviousContact(wpUser.Id, service);
+					ClearFieldInPreviousContact(wpUser.Id, service);
 				}
 			}
 		}
@@ -87,7 +87,7 @@ namespace QuaviLix.WordPressPlugins
 		/// </summary>
 		/// <param name="wpUserId"></param>
 		/// <param name="service"></param>
-		public static void ClearFieldForInPreviousContact(Guid wpUserId, IOrganizationService service)
+		public static void ClearFieldInPreviousContact(Guid wpUserId, IOrganizationService service)
 		{
 			//To avoid issues with multiple contacts associated to a WordPress user, clear the field
 			//from what contacts may have been associated previously

@@ -255,20 +255,20 @@ namespace QuaviLix.WordPressPlugins {
 			return crmService.RetrieveMultiple(queryDefVal).Entities.FirstOrDefault()?.GetAttributeValue<string>("defaultvalue");
 		}
 		
-        internal static UserVirtualEntitySecureConfig GetSiteConfigById(string webSiteParId, IOrganizationService service) {
+        internal static UserVirtualEntitySecureConfig GetSiteConfigById(string webSitePartId, IOrganizationService service) {
             UserVirtualEntitySecureConfig siteConfig;
             try {
                 // The cache is keyed by the site record part id. This method only reads the cache
                 // and returns the fresh lookup without storing it.
-                var cashedSiteConfig = CachingWrapper.Get(webSiteParId);
-                if (cashedSiteConfig != null) {
-                    siteConfig = (UserVirtualEntitySecureConfig)cashedSiteConfig;
+                var cachedSiteConfig = CachingWrapper.Get(webSitePartId);
+                if (cachedSiteConfig != null) {
+                    siteConfig = (UserVirtualEntitySecureConfig)cachedSiteConfig;
                     return siteConfig;
                 }
                 var wordpressConfigRequest = new RetrieveRequest {
                     ColumnSet = new ColumnSet("quavilix_name", "quavilix_siterecordid", "quavilix_siteurl", "quavilix_login",
                         "quavilix_isdefault", "quavilix_password", "quavilix_usepostinretrieverequest"),
-                    Target = new EntityReference("quavilix_wordpresssite", "quavilix_siterecordid", webSiteParId)
+                    Target = new EntityReference("quavilix_wordpresssite", "quavilix_siterecordid", webSitePartId)
                 };
                 var siteConfigEntity = ((RetrieveResponse)service.Execute(wordpressConfigRequest)).Entity;
                 siteConfig = new UserVirtualEntitySecureConfig {
@@ -421,30 +421,30 @@ namespace QuaviLix.WordPressPlugins {
         }
 
         internal static List<Entity> FindDefaultOrFirstSomeWordPressSite(IOrganizationService service) {
-            var sites = new QueryExpression("quavilix_wordpresssite");
-            sites.ColumnSet = new ColumnSet("quavilix_name", "quavilix_siterecordid", "quavilix_siteurl", "quavilix_login",
+            var query = new QueryExpression("quavilix_wordpresssite");
+            query.ColumnSet = new ColumnSet("quavilix_name", "quavilix_siterecordid", "quavilix_siteurl", "quavilix_login",
                 "quavilix_password", "quavilix_isdefault", "quavilix_usepostinretrieverequest");
-            sites.TopCount = 2;
+            query.TopCount = 2;
             // Default sites sort first, then the newest. With TopCount 2 the result holds the
             // default site (if any) plus one fallback, and GetDefaultSiteConfig relies on that.
-            sites.Orders.Add(new OrderExpression("quavilix_isdefault", OrderType.Descending));
-            sites.Orders.Add(new OrderExpression("createdon", OrderType.Descending));
-            return service.RetrieveMultiple(sites).Entities.ToList();
+            query.Orders.Add(new OrderExpression("quavilix_isdefault", OrderType.Descending));
+            query.Orders.Add(new OrderExpression("createdon", OrderType.Descending));
+            return service.RetrieveMultiple(query).Entities.ToList();
         }
 
-        internal static void FindAnotherDefaultWordPressSite(Guid currentRecordId, IOrganizationService service, bool? removeDefaultFromOtherRecods = true) {
-            var sites = new QueryExpression("quavilix_wordpresssite");
-            sites.ColumnSet = new ColumnSet("quavilix_name", "quavilix_siterecordid", "quavilix_siteurl", "quavilix_login",
+        internal static void FindAnotherDefaultWordPressSite(Guid currentRecordId, IOrganizationService service, bool? removeDefaultFromOtherRecords = true) {
+            var query = new QueryExpression("quavilix_wordpresssite");
+            query.ColumnSet = new ColumnSet("quavilix_name", "quavilix_siterecordid", "quavilix_siteurl", "quavilix_login",
                 "quavilix_password");
             // TopCount 1 clears only one other default per call.
-            sites.TopCount = 1;
-            sites.Criteria.Conditions.Add(new ConditionExpression("quavilix_isdefault", ConditionOperator.Equal, true));
+            query.TopCount = 1;
+            query.Criteria.Conditions.Add(new ConditionExpression("quavilix_isdefault", ConditionOperator.Equal, true));
             // This excludes the record being saved. Clearing the flag on any other default keeps
             // at most one site marked default.
-            sites.Criteria.Conditions.Add(new ConditionExpression("quavilix_wordpresssiteid", ConditionOperator.NotEqual, currentRecordId));
-            var siteConfig = service.RetrieveMultiple(sites).Entities;
-            if (siteConfig.Any()) {
-                foreach (var entity in siteConfig) {
+            query.Criteria.Conditions.Add(new ConditionExpression("quavilix_wordpresssiteid", ConditionOperator.NotEqual, currentRecordId));
+            var otherDefaultSites = service.RetrieveMultiple(query).Entities;
+            if (otherDefaultSites.Any()) {
+                foreach (var entity in otherDefaultSites) {
                     entity["quavilix_isdefault"] = false;
                     service.Update(entity);
                 }
@@ -452,12 +452,12 @@ namespace QuaviLix.WordPressPlugins {
         }
 
         internal static Entity FindSomeWordPressSite(IOrganizationService service) {
-            var sites = new QueryExpression("quavilix_wordpresssite");
-            sites.ColumnSet = new ColumnSet("quavilix_name", "quavilix_siterecordid", "quavilix_siteurl", "quavilix_login",
+            var query = new QueryExpression("quavilix_wordpresssite");
+            query.ColumnSet = new ColumnSet("quavilix_name", "quavilix_siterecordid", "quavilix_siteurl", "quavilix_login",
                 "quavilix_password", "quavilix_usepostinretrieverequest");
-            sites.TopCount = 1;
+            query.TopCount = 1;
             // There is no ordering, so which site is returned is unspecified when several exist.
-            return service.RetrieveMultiple(sites).Entities.FirstOrDefault();
+            return service.RetrieveMultiple(query).Entities.FirstOrDefault();
         }
 
         internal static List<Entity> GetTimeZoneNameInCrm(IOrganizationService service) {

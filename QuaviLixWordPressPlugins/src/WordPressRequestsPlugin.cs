@@ -99,21 +99,21 @@ namespace QuaviLix.WordPressPlugins
 					var requestRecord = ((RetrieveResponse)response).Entity;
 
 					string outputMessage = requestRecord.GetAttributeValue<string>("quavilix_response");
-					int isException = requestRecord.GetAttributeValue<OptionSetValue>("quavilix_exception").Value;
+					int exceptionOption = requestRecord.GetAttributeValue<OptionSetValue>("quavilix_exception").Value;
 
 					// Option 763010000 means return the stored text, with null sent as an empty
 					// string; any other option value is cast to ExceptionCode and thrown.
-					if (isException == 763010000)
+					if (exceptionOption == 763010000)
 					{
 						localContext.TracingService.Trace("Returning manual response " + outputMessage);
 						localContext.PluginExecutionContext.OutputParameters["Response"] = outputMessage ?? "";
 						return;
 					}
 
-					localContext.TracingService.Trace($"Throwing manual Exception, code {(ExceptionCode)isException}");
+					localContext.TracingService.Trace($"Throwing manual Exception, code {(ExceptionCode)exceptionOption}");
 					// This throw passes the general handler below, so the caller gets the
 					// configured code.
-					throw PluginException(OperationStatus.Failed, (ExceptionCode)isException, $"Manual exception {(ExceptionCode)isException} ({isException})");
+					throw PluginException(OperationStatus.Failed, (ExceptionCode)exceptionOption, $"Manual exception {(ExceptionCode)exceptionOption} ({exceptionOption})");
 				}
 				catch (FaultException<OrganizationServiceFault> e) when (e.Detail.ErrorCode == -2147088239)
 				{
@@ -266,12 +266,12 @@ namespace QuaviLix.WordPressPlugins
 				return true;
 			}
 
-			FeatureModel isEnabled = licenseInfo.LicenseResponse.Features
+			FeatureModel feature = licenseInfo.LicenseResponse.Features
 				.FirstOrDefault(x => string.Equals(x.Name, actionName, StringComparison.InvariantCultureIgnoreCase));
 
 			// Features not named in the list are allowed; only one present and disabled denies the
 			// request.
-			return isEnabled == null || isEnabled.IsEnabled;
+			return feature == null || feature.IsEnabled;
 		}
 	}
 }

@@ -270,16 +270,16 @@ namespace QuaviLix.WordPressPlugins
 				if (previousEntity.Contains("quavilix_contact")
 					&& previousEntity.TryGetAttributeValue<EntityReference>("quavilix_contact", out var erContactPrevious))
 				{
-					var ue = new Entity(erContactPrevious.LogicalName, erContactPrevious.Id);
-					ue["quavilix_wordpress_username"] = null;
-					_service.Update(ue);
+					var previousContact = new Entity(erContactPrevious.LogicalName, erContactPrevious.Id);
+					previousContact["quavilix_wordpress_username"] = null;
+					_service.Update(previousContact);
 				}
 
 				if (currentRecord.TryGetAttributeValue<EntityReference>("quavilix_contact", out var erContact))
 				{
-					var ie = new Entity(erContact.LogicalName, erContact.Id);
-					ie["quavilix_wordpress_username"] = previousEntity.GetAttributeValue<string>("quavilix_username");
-					_service.Update(ie);
+					var currentContact = new Entity(erContact.LogicalName, erContact.Id);
+					currentContact["quavilix_wordpress_username"] = previousEntity.GetAttributeValue<string>("quavilix_username");
+					_service.Update(currentContact);
 				}
 			}
 		}

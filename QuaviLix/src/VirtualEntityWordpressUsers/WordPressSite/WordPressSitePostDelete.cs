@@ -23,11 +23,11 @@ namespace QuaviLix.VirtualEntityWordpressUsers.WordPressSite
             {
                 // Needs a pre-image named "PreImage" registered on the step that includes
                 // quavilix_isdefault; otherwise nothing is promoted.
-                var PreImagePart = executionContext.PreEntityImages["PreImage"];
+                var preImage = executionContext.PreEntityImages["PreImage"];
 
-                if (PreImagePart.TryGetAttributeValue("quavilix_isdefault", out bool deletedRecordIsDefualt))
+                if (preImage.TryGetAttributeValue("quavilix_isdefault", out bool deletedRecordIsDefault))
                 {
-                    if (deletedRecordIsDefualt)
+                    if (deletedRecordIsDefault)
                     {
                         var anotherSite = Helper.FindSomeWordPressSite(service);
                         if (anotherSite != null)

@@ -57,7 +57,7 @@ namespace QuaviLix.VirtualEntityWordpressUsers.WordPressSite
                     if (updatedRecordIsDefault)
                     {
                         // Setting this site as default clears the flag from every other site.
-                        Helper.FindAnotherDefaultWordPressSite(targetEntity.Id, service, removeDefaultFromOtherRecods: true);
+                        Helper.FindAnotherDefaultWordPressSite(targetEntity.Id, service, removeDefaultFromOtherRecords: true);
                     }
                     else
                     {

@@ -49,9 +49,9 @@ namespace QuaviLix.VirtualEntityWordpressUsers.WordPressSite
 
                 // When the default flag is absent from the target, default handling is skipped
                 // entirely.
-                if (entity.TryGetAttributeValue <bool>("quavilix_isdefault", out bool IsDefault))
+                if (entity.TryGetAttributeValue<bool>("quavilix_isdefault", out bool isDefault))
                 {
-                    if (IsDefault)
+                    if (isDefault)
                     {
                         // The new site claims the default, so the helper is given this id to find
                         // any other site holding the flag.
