@@ -176,10 +176,10 @@ namespace QuaviLix.WordPressPlugins
 			criteriaFilter.AddCondition("componentstate", ConditionOperator.Equal, 0);
 			// Only these form types are returned; others are filtered out.
 			criteriaFilter.AddCondition("type", ConditionOperator.In,
-				2,
-				6,
-				7,
-				11);
+				(int)FormType.Main,
+				(int)FormType.QuickViewForm,
+				(int)FormType.QuickCreate,
+				(int)FormType.Card);
 
 			return query;
 		}

@@ -20,7 +20,7 @@ namespace QuaviLix.WordPressPlugins
 			name = view.GetAttributeValue<string>("name");
 			// 1 marks a system view (savedquery, compared case-insensitively), 2 marks any other
 			// view, such as a personal userquery.
-			type = string.Compare(view.LogicalName, "savedquery", true) == 0 ? 1 : 2;
+			type = string.Compare(view.LogicalName, "savedquery", true) == 0 ? (int)ViewType.System : (int)ViewType.User;
 			// These two attributes are not view columns; they are only present after
 			// Helper.ResolveObjectTypeCodes has filled them in, otherwise they stay null.
 			logicalName = view.GetAttributeValue<string>("entityLogicalName");

@@ -103,7 +103,7 @@ namespace QuaviLix.WordPressPlugins
 
 					// Option 763010000 means return the stored text, with null sent as an empty
 					// string; any other option value is cast to ExceptionCode and thrown.
-					if (exceptionOption == 763010000)
+					if (exceptionOption == (int)ExceptionCode.NoException)
 					{
 						localContext.TracingService.Trace("Returning manual response " + outputMessage);
 						localContext.PluginExecutionContext.OutputParameters["Response"] = outputMessage ?? "";
@@ -115,7 +115,7 @@ namespace QuaviLix.WordPressPlugins
 					// configured code.
 					throw PluginException(OperationStatus.Failed, (ExceptionCode)exceptionOption, $"Manual exception {(ExceptionCode)exceptionOption} ({exceptionOption})");
 				}
-				catch (FaultException<OrganizationServiceFault> e) when (e.Detail.ErrorCode == -2147088239)
+				catch (FaultException<OrganizationServiceFault> e) when (e.Detail.ErrorCode == RecordNotFoundErrorCode)
 				{
 					localContext.TracingService.Trace($"Virtual request {name} not found. Continue to normal processing.");
 					//indicates that virtual request doesn't exist yet
