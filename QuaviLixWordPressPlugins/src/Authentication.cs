@@ -112,9 +112,9 @@ namespace QuaviLix.WordPressPlugins
 
 			// Rejects a missing reference or an empty Guid; the username is not required on this
 			// path.
-			if (aur.ContactRef == null || aur.ContactRef?.Id == Guid.Empty || aur.ContactRef == null)
+			if (aur.ContactRef == null || aur.ContactRef.Id == Guid.Empty)
 			{
-				if (tracingService != null) tracingService.Trace($"Missing required parameter: {(aur.ContactRef == null ? ("ContactRef") : (object)(aur.ContactRef.Id))}");
+				if (tracingService != null) tracingService.Trace($"Missing required parameter: {(aur.ContactRef == null ? "ContactRef" : (object)aur.ContactRef.Id)}");
 				throw Helper.PluginException(OperationStatus.Failed, ExceptionCode.InvalidArgumentException, Messages.MissingParameter, "ContactRef");
 			}
 
@@ -169,7 +169,7 @@ namespace QuaviLix.WordPressPlugins
 				throw Helper.PluginException(OperationStatus.Failed, ExceptionCode.LoginDisabledException, Messages.LoginDisabled, aur.UserName);
 			}
 
-			if (tracingService != null) tracingService.Trace($"Returning contact {contact.Id}, name {contact.GetAttributeValue<String>("fullname")}, roles (none) : string.Join(", ", roles))}");
+			if (tracingService != null) tracingService.Trace($"Returning contact {contact.Id}, name {contact.GetAttributeValue<String>("fullname")}, roles (none)");
 
 			// Roles is always null in this response; callers must treat a null list as "no roles".
 			return new AuthorizeUserResponse()

@@ -144,9 +144,6 @@ namespace QuaviLix.WordPressPlugins {
 				}
 				throw;
 			}
-			catch {
-				throw;
-			}
 		}
 
 		/// <summary>
@@ -166,9 +163,6 @@ namespace QuaviLix.WordPressPlugins {
 				if (ofsEx.Detail.ErrorCode == RecordNotFoundErrorCode) {
 					return null;
 				}
-				throw;
-			}
-			catch {
 				throw;
 			}
 		}
@@ -262,8 +256,7 @@ namespace QuaviLix.WordPressPlugins {
                 // and returns the fresh lookup without storing it.
                 var cachedSiteConfig = CachingWrapper.Get(webSitePartId);
                 if (cachedSiteConfig != null) {
-                    siteConfig = (UserVirtualEntitySecureConfig)cachedSiteConfig;
-                    return siteConfig;
+                    return (UserVirtualEntitySecureConfig)cachedSiteConfig;
                 }
                 var wordpressConfigRequest = new RetrieveRequest {
                     ColumnSet = new ColumnSet("quavilix_name", "quavilix_siterecordid", "quavilix_siteurl", "quavilix_login",
@@ -315,7 +308,6 @@ namespace QuaviLix.WordPressPlugins {
         }
         
         internal static UserVirtualEntitySecureConfig GetSiteConfigByUrl(string webSiteUrl, IOrganizationService service) {
-            UserVirtualEntitySecureConfig siteConfig;
             var query = new QueryExpression("quavilix_wordpresssite");
             query.ColumnSet = new ColumnSet("quavilix_name", "quavilix_siterecordid", "quavilix_siteurl", "quavilix_login",
                 "quavilix_password", "quavilix_usepostinretrieverequest");
@@ -326,7 +318,7 @@ namespace QuaviLix.WordPressPlugins {
             if (sites.Any()) {
                 var siteConfigEntity = sites.FirstOrDefault();
                 if (siteConfigEntity != null) {
-                    siteConfig = new UserVirtualEntitySecureConfig {
+                    return new UserVirtualEntitySecureConfig {
                         Login = siteConfigEntity.GetAttributeValue<string>("quavilix_login"),
                         Password = siteConfigEntity.GetAttributeValue<string>("quavilix_password"),
                         SiteId = siteConfigEntity.Id,
@@ -335,7 +327,6 @@ namespace QuaviLix.WordPressPlugins {
                         SiteRecordPartId = siteConfigEntity.GetAttributeValue<string>("quavilix_siterecordid"),
                         UsePostInRetrieveRequest = siteConfigEntity.GetAttributeValue<bool>("quavilix_usepostinretrieverequest"),
                     };
-                    return siteConfig;
                 }
             }
             // Reached when no site URL matches the given one. A null webSiteUrl throws earlier,
@@ -344,15 +335,14 @@ namespace QuaviLix.WordPressPlugins {
         }
         
         internal static UserVirtualEntitySecureConfig GetDefaultSiteConfig(IOrganizationService service) {
-            UserVirtualEntitySecureConfig siteConfig;
             var sites = FindDefaultOrFirstSomeWordPressSite(service);
             // Prefer a site flagged as default. Otherwise take the first non-default site, which
             // is the newest one because of the query order.
             var defaultSite = sites.FirstOrDefault(x => x.GetAttributeValue<bool>("quavilix_isdefault"));
             var nonDefaultSite = sites.FirstOrDefault(x => x.GetAttributeValue<bool>("quavilix_isdefault") == false);
-            var siteConfigEntity = defaultSite == null ? nonDefaultSite : defaultSite;
+            var siteConfigEntity = defaultSite ?? nonDefaultSite;
             if (siteConfigEntity != null) {
-                siteConfig = new UserVirtualEntitySecureConfig {
+                return new UserVirtualEntitySecureConfig {
                     Login = siteConfigEntity.GetAttributeValue<string>("quavilix_login"),
                     Password = siteConfigEntity.GetAttributeValue<string>("quavilix_password"),
                     SiteId = siteConfigEntity.Id,
@@ -362,7 +352,6 @@ namespace QuaviLix.WordPressPlugins {
                     UsePostInRetrieveRequest = siteConfigEntity.GetAttributeValue<bool>("quavilix_usepostinretrieverequest"),
                     IsDefaultSite = siteConfigEntity.GetAttributeValue<bool>("quavilix_isdefault")
                 };
-                return siteConfig;
             }
             // Returns null when no site records exist, so callers of GetSiteConfigById can also
             // get null back.
@@ -527,7 +516,7 @@ namespace QuaviLix.WordPressPlugins {
             var attribute = (EnumAttributeMetadata)((RetrieveAttributeResponse)service.Execute(retrieveRequest)).AttributeMetadata;
 
             // ToList stores a separate list in the cache, not the metadata collection itself.
-            var optionSets = attribute.OptionSet.Options.Select(x => x).ToList();
+            var optionSets = attribute.OptionSet.Options.ToList();
             CachingWrapper.Set(field + "_" + entityName, optionSets, 7200);
             return optionSets;
         }
@@ -555,7 +544,7 @@ namespace QuaviLix.WordPressPlugins {
             var optionSetValue = GetOptionSetsData(field, entityLogicalName, service)?.FirstOrDefault(x => x.Value == currentOptionSet.Value);
             // Returns null when the value is not among the options or the option has no external
             // value.
-            return optionSetValue?.ExternalValue ?? null;
+            return optionSetValue?.ExternalValue;
         }
 		
 	}

@@ -21,7 +21,7 @@ namespace QuaviLix.WordPressPlugins
 		{
 			// Always fails with a record-not-found error stamped with the current local time; it
 			// never does any other work.
-			throw PluginException(OperationStatus.Failed, ExceptionCode.RecordNotFoundException, Messages.RecordNotFound, $"Dignity on {System.DateTime.Now:g}");
+			throw PluginException(OperationStatus.Failed, ExceptionCode.RecordNotFoundException, Messages.RecordNotFound, $"Dignity on {DateTime.Now:g}");
 		}
 	}
 }

@@ -202,8 +202,7 @@ namespace QuaviLix.WordPressPlugins
 		{
 			var rvr = Helper.FromJson<RetrieveViewsRequest>(request);
 			var response = RetrieveViews(crmService, rvr);
-			var json = Helper.ToJson(response);
-			return json;
+			return Helper.ToJson(response);
 		}
 
 		/// <summary>

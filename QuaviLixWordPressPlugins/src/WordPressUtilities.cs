@@ -42,8 +42,7 @@ namespace QuaviLix.WordPressPlugins
 		/// </summary>
 		public WordPressUtilities(IOrganizationService service)
 		{
-			var config = (UserVirtualEntitySecureConfig)CachingWrapper.Get("UserVirtualEntitySecureConfig");
-			_config = config;
+			_config = (UserVirtualEntitySecureConfig)CachingWrapper.Get("UserVirtualEntitySecureConfig");
 			_service = service;
 		}
 
@@ -139,7 +138,7 @@ namespace QuaviLix.WordPressPlugins
 					// FromPseudoGuid reverses them in GetUser, UpdateUser and DeleteUser.
 					var userEntity = wpUser.ToVirtualEntityUser(_config.SiteId.PseudoGuid(wpUser.Id), _config.SiteId, _service);
 
-					entityCollectionRes.Entities.AddRange(new Entity[] { userEntity });
+					entityCollectionRes.Entities.Add(userEntity);
 				}
 
 				if (users.Any())

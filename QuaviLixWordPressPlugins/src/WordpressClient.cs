@@ -55,8 +55,7 @@ namespace QuaviLix.WordPressPlugins
 
             var wpUsers = Helper.FromJson<WordpressUser[]>(res);
             // One user without icds_guid makes ToEntity throw and aborts the whole batch.
-            var crmUsers = wpUsers.Select(u => u.ToEntity(InstanceId)).ToArray();
-            return crmUsers;
+            return wpUsers.Select(u => u.ToEntity(InstanceId)).ToArray();
         }
 
         public static WordpressClient[] GetClients(IOrganizationService service,  Guid? clientId)
@@ -71,9 +70,7 @@ namespace QuaviLix.WordPressPlugins
                 query.Criteria.AddCondition("quavilix_wordpressinstanceid", ConditionOperator.Equal, clientId.Value);
             var records = service.RetrieveMultiple(query);
 
-            var clients = records.Entities.Select(r => new WordpressClient(r)).ToArray();
-
-            return clients;
+            return records.Entities.Select(r => new WordpressClient(r)).ToArray();
         }
     }
 

@@ -53,7 +53,7 @@ namespace QuaviLix.VirtualEntityWordpressUsers.Messages
                 // The caller receives this as the id of the created record.
                 context.OutputParameters["id"] = userId;
 
-                WordPressPlugins.ContactHelper.UpdateContactPseudoLookup(service, target, config, tracer);
+                ContactHelper.UpdateContactPseudoLookup(service, target, config, tracer);
             }
             catch (Exception ex)
             {

@@ -32,7 +32,7 @@ namespace QuaviLix.VirtualEntityWordpressUsers.Messages
 
                 // This runs after the site update, so the contact is changed only when the update
                 // did not throw.
-                WordPressPlugins.ContactHelper.UpdateContactPseudoLookup(service, target, config, tracer);
+                ContactHelper.UpdateContactPseudoLookup(service, target, config, tracer);
 
                 if (context.OutputParameters != null)
                 {

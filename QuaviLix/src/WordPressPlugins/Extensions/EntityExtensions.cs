@@ -26,7 +26,7 @@ namespace QuaviLix.WordPressPlugins.Extensions
                 ["quavilix_password"] = data.Password,
                 ["quavilix_wordpressuserid"] = recordId,
                 ["quavilix_roles"] = data.Roles.ToJson(),
-                ["quavilix_binding"] = data.UserMetadata?.Binding.HasValue == true ? new Microsoft.Xrm.Sdk.OptionSetValue(data.UserMetadata.Binding.Value) : null,
+                ["quavilix_binding"] = data.UserMetadata?.Binding.HasValue == true ? new OptionSetValue(data.UserMetadata.Binding.Value) : null,
                 ["quavilix_donotallowbinding"] = data.UserMetadata?.BindingRef == null,
                 ["quavilix_contact"] = data.UserMetadata?.BindingRef,
                 ["quavilix_site"] = new EntityReference("quavilix_wordpresssite", siteId),
