@@ -125,7 +125,7 @@ namespace QuaviLix.WordPressPlugins
 			// A blank logical name leaves this null, so forms of every entity are returned.
 			int? objectTypeCode = null;
 
-			// Lookup by esried type will only return forms for that type
+			// Lookup by desired type will only return forms for that type
 			if (!string.IsNullOrWhiteSpace(rfr.logicalName))
 			{
 				objectTypeCode = Helper.GetEntityTypeCode(crmService, rfr.logicalName);

@@ -24,7 +24,7 @@ namespace QuaviLix.WordPressPlugins.CachingProvider
 
 
         /// <summary>
-        /// Sets the cached item with default aspiration time equel to 1 hour
+        /// Sets the cached item with the default expiration time of 1 hour
         /// </summary>
         /// <param name="key">the key to be worked with</param>
         /// <param name="data">the data that associated with the key</param>

@@ -191,7 +191,7 @@ namespace QuaviLix.WordPressPlugins.Model
         public string Password { get; set; }
 
         /// <summary>
-        /// User'ss roles.
+        /// User's roles.
         /// </summary>
         [DataMember(Name = "roles", EmitDefaultValue = false)]
         public List<string> Roles { get; set; }

@@ -22,7 +22,7 @@ namespace QuaviLix.VirtualEntityWordpressUsers.ExternalMessages
             var tracer = (ITracingService)serviceProvider.GetService(typeof(ITracingService));
             var context = (IPluginExecutionContext)serviceProvider.GetService(typeof(IPluginExecutionContext));
             var serviceFactory = (IOrganizationServiceFactory)serviceProvider.GetService(typeof(IOrganizationServiceFactory));
-            var service = serviceFactory.CreateOrganizationService(null); // Get service with current user credentials
+            var service = serviceFactory.CreateOrganizationService(null); // Get service with system user credentials
 
             try
             {

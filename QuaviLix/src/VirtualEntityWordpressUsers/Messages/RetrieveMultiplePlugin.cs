@@ -77,7 +77,7 @@ namespace QuaviLix.VirtualEntityWordpressUsers.Messages
                 break;
             }
 
-            // If site id is empty, search in filters conditions "quavilix_site" attribures
+            // If site id is empty, search the filters' conditions on the "quavilix_site" attribute
             if (Guid.Empty == siteId)
             {
                 foreach (var filter in query.Criteria.Filters)

@@ -129,7 +129,7 @@ namespace QuaviLix.WordPressPlugins.Extensions
 				var attributeName = condition.AttributeName;
 				var attributeValue = attributeName.MappingEntityUserFieldToWpUser();
 				var attributeOperator = condition.Operator.MappingOperatorToWpOperator();
-				// This is skipped not convertable fields.
+				// Fields or operators that have no site mapping are skipped.
 				if (string.IsNullOrEmpty(attributeValue) || string.IsNullOrEmpty(attributeOperator)) continue;
 
 				if (attributeName == "quavilix_contact")
